@@ -16,6 +16,7 @@ namespace Brironix.VisualStudio.Core.Tests
     {
         public string Workspace = "/ws";
         public EditorContextSnapshot Context = new EditorContextSnapshot();
+        public EditorBufferSnapshot Buffer = EditorBufferSnapshot.NotOpen();
         public readonly List<JObject> Posted = new List<JObject>();
 
         public IEnumerable<JObject> OfType(string type) { lock (Posted) return Posted.Where(m => (string)m["type"] == type).ToList(); }
@@ -24,7 +25,7 @@ namespace Brironix.VisualStudio.Core.Tests
 
         public Task<EditorContextSnapshot> CaptureContextAsync() => Task.FromResult(Context);
         public Task ShowDiffAsync(DiffPreview preview, string requestId) => Task.CompletedTask;
-        public Task<EditorBufferSnapshot> GetBufferAsync(string path) => Task.FromResult(EditorBufferSnapshot.NotOpen());
+        public Task<EditorBufferSnapshot> GetBufferAsync(string path) => Task.FromResult(Buffer);
         public Task<bool> SaveAsync(string path) => Task.FromResult(true);
         public Task<bool> DiscardChangesAsync(string path) => Task.FromResult(true);
         public Task BeforeExternalWriteAsync(string path) => Task.CompletedTask;
