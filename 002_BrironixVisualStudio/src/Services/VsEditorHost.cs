@@ -140,7 +140,7 @@ namespace Brironix.VisualStudio.Services
             if (!isOpen) return true;
             if (document == null) return false;
             try { document.Save(); return true; }
-            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is InvalidOperationException) { return false; }
+            catch (Exception e) when (IsFileError(e)) { return false; }
         }
 
         public async Task<bool> DiscardChangesAsync(string path)
@@ -150,8 +150,12 @@ namespace Brironix.VisualStudio.Services
             if (!isOpen) return true;
             if (document == null) return false;
             try { document.Reload(); return true; }
-            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is InvalidOperationException) { return false; }
+            catch (Exception e) when (IsFileError(e)) { return false; }
         }
+
+        /// <summary>Falhas de salvar/recarregar que viram "não deu", não exceção.</summary>
+        private static bool IsFileError(Exception e) =>
+            e is IOException || e is UnauthorizedAccessException || e is InvalidOperationException;
 
         // O Visual Studio vê a mudança no disco sozinho; a recarga é feita em AfterExternalWriteAsync.
         public Task BeforeExternalWriteAsync(string path) => Task.CompletedTask;
@@ -165,7 +169,7 @@ namespace Brironix.VisualStudio.Services
             // Buffer com alterações humanas não é tocado.
             if (document.IsDirty) return ReloadOutcome.SkippedDirty;
             try { document.Reload(); return ReloadOutcome.Reloaded; }
-            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is InvalidOperationException) { return ReloadOutcome.Failed; }
+            catch (Exception e) when (IsFileError(e)) { return ReloadOutcome.Failed; }
         }
 
         public async Task ShowDiffAsync(DiffPreview preview, string requestId)
