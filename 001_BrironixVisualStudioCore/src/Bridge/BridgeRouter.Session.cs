@@ -4,7 +4,6 @@
  * the session, its models and the ready state. Failures end in a status the panel can act on.
  */
 using System;
-using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Brironix.VisualStudio.Core.Protocol;
@@ -34,7 +33,7 @@ namespace Brironix.VisualStudio.Core.Bridge
             if (!compatibility.IsSupported)
             {
                 await SetStatusAsync("update_required", "Este Brironix é antigo demais para a extensão; atualize o CLI.",
-                    "faltam: " + string.Join(", ", compatibility.Missing.ToArray())).ConfigureAwait(false);
+                    "faltam: " + string.Join(", ", compatibility.Missing)).ConfigureAwait(false);
                 return;
             }
 
