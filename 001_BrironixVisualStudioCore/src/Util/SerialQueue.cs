@@ -24,8 +24,12 @@ namespace Brironix.VisualStudio.Core.Util
             lock (_gate)
             {
                 var previous = _tail;
-                _tail = RunAfterAsync(previous, job);
-                return _tail;
+                // The new tail is taken before the job runs, so a job that this one enqueues
+                // (even before its first await) waits for it to end.
+                var run = new Task<Task>(() => RunAfterAsync(previous, job));
+                var tail = _tail = run.Unwrap();
+                run.RunSynchronously(TaskScheduler.Default);
+                return tail;
             }
         }
 
