@@ -17,7 +17,7 @@ namespace Brironix.VisualStudio.Core.Tests
             switch (method)
             {
                 case "health":
-                    return FakeEngine.Ok(new JObject { ["version"] = "9.9", ["capabilities"] = new JArray("session", "control", "editor_conflict") });
+                    return FakeEngine.Ok(new JObject { ["version"] = "9.9", ["capabilities"] = new JArray("session", "control", "editor_conflict", "live_control") });
                 case "session.start":
                     var conversation = (string)p["resume_conversation_id"] ?? "c" + System.Threading.Interlocked.Increment(ref _conversations);
                     return FakeEngine.Ok(new JObject { ["session_id"] = "s-" + conversation, ["conversation_id"] = conversation, ["model"] = "m1" });
@@ -37,15 +37,17 @@ namespace Brironix.VisualStudio.Core.Tests
         }
 
         private static string[] Flow(FakeHost host) =>
-            host.Posted.Select(m => (string)m["type"] == "status" ? "status:" + m["state"] : (string)m["type"])
-                .Where(t => t.StartsWith("status:") || t == "session" || t == "models").ToArray();
+            host.Posted.Select(m => (string)m["type"] == "status" ? "status:" + m["state"]
+                    : (string)m["type"] == "rc.state" ? $"rc:{m["available"]}/{m["enabled"]}" : (string)m["type"])
+                .Where(t => t.StartsWith("status:") || t.StartsWith("rc:") || t == "session" || t == "models").ToArray();
 
         [Fact]
         public async Task FirstStartOpensASession()
         {
             var (router, engine, host) = await StartedAsync();
-            // ui.ready replays the remembered "starting" status before the start posts its own.
-            Assert.Equal(new[] { "status:starting", "session", "models", "status:ready" }, Flow(host).Skip(1));
+            // ui.ready replays the remembered "starting" status and the default remote-control
+            // state before the start posts its own.
+            Assert.Equal(new[] { "rc:False/False", "status:starting", "session", "models", "rc:True/False", "status:ready" }, Flow(host).Skip(1));
             Assert.Equal("ready", router.State);
             var start = engine.Requests.First(r => (string)r["method"] == "session.start");
             Assert.Equal("/ws", (string)start["params"]["workspace"]);

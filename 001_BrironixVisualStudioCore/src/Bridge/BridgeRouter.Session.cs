@@ -1,7 +1,8 @@
 /*
  * Opens the engine session for the router: checks the engine's health and compatibility, takes
  * the workspace from the editor, starts (or resumes) the conversation and tells the panel about
- * the session, its models and the ready state. Failures end in a status the panel can act on.
+ * the session, its models, its remote-control state and the ready state. Failures end in a status
+ * the panel can act on.
  */
 using System;
 using System.Threading;
@@ -77,6 +78,9 @@ namespace Brironix.VisualStudio.Core.Bridge
             await PostAsync(_lastSession).ConfigureAwait(false);
             _lastModels = Models(started.Model);
             await PostAsync(_lastModels).ConfigureAwait(false);
+            // A new session has a new remote control, off until the user turns it on.
+            _lastRc = RcState(RcAvailable, false, string.Empty, false, null, null);
+            await PostAsync(_lastRc).ConfigureAwait(false);
             await SetStatusAsync("ready", "Pronto.").ConfigureAwait(false);
         }
     }

@@ -110,8 +110,8 @@ namespace Brironix.VisualStudio.Core.Bridge
         /// </summary>
         private JObject _lastModels;
         /// <summary>
-        /// Null until remote control is first touched, and reset by DropSessionAsync. While it is
-        /// null, ui.ready sends a default unavailable state.
+        /// Set when a session opens, and reset by DropSessionAsync. While it is null, ui.ready
+        /// sends a default unavailable state.
         /// </summary>
         private JObject _lastRc;
 
