@@ -224,8 +224,11 @@ namespace Brironix.Stub
                 if (context["files"] is JArray files && files.Count > 0) Say(" Conteúdo de " + files.Count + " arquivo(s) recebido.");
                 Emit(s, "activity", new JObject { ["activity"] = "thinking", ["title"] = "Lendo o pedido", ["status"] = "done" });
 
-                var write = Regex.Match(message, @"^\s*(?:write|escreva)\s+(\S+?)\s*:\s?(.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-                var ask = Regex.Match(message, @"^\s*(?:ask|pergunte)\s+(.+)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                // The core glues its open-tabs block under the prompt: write and ask read the user's text alone.
+                var tabs = message.IndexOf("\n\n[Open editor tabs]", StringComparison.Ordinal);
+                var typed = tabs >= 0 ? message.Substring(0, tabs) : message;
+                var write = Regex.Match(typed, @"^\s*(?:write|escreva)\s+(\S+?)\s*:\s?(.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                var ask = Regex.Match(typed, @"^\s*(?:ask|pergunte)\s+(.+)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
                 if (write.Success)
                 {
                     tools++;
