@@ -8,6 +8,7 @@
  *   edit <path> <text>       put new text in the buffer without saving it (a dirty buffer)
  *   ask                      "ask about selection" (the editor's context menu command)
  *   restart                  restart the engine (the tool window's command)
+ *   mode <Confirm|EditWithoutAsking>   the confirmation mode, as the options page's Apply sets it
  *   quit
  * Usage: Brironix.Example <workspace> [path of the brironix binary]
  */
@@ -70,6 +71,11 @@ namespace Brironix.Example
                             case "edit": editor.Edit(parts[1], parts.Length > 2 ? parts[2].Replace("\\n", "\n") : string.Empty); break;
                             case "ask": _ = router.AskAboutSelectionAsync(); break;
                             case "restart": _ = router.RestartAsync(); break;
+                            case "mode":
+                                if (!Enum.TryParse(parts[1], out ConfirmationMode mode) || !Enum.IsDefined(typeof(ConfirmationMode), mode))
+                                    throw new FormatException("modo desconhecido: " + parts[1] + " (Confirm ou EditWithoutAsking)");
+                                router.Mode = mode;
+                                break;
                             case "quit": await router.Drain(); return 0;
                             default: Console.Error.WriteLine("comando desconhecido: " + parts[0]); break;
                         }
