@@ -18,6 +18,8 @@ namespace Brironix.VisualStudio.Core.Tests
         public EditorContextSnapshot Context = new EditorContextSnapshot();
         public EditorBufferSnapshot Buffer = EditorBufferSnapshot.NotOpen();
         public readonly List<JObject> Posted = new List<JObject>();
+        /// <summary>What reached the shell: "link:url", "copy:text", "settings".</summary>
+        public readonly List<string> Shell = new List<string>();
 
         public IEnumerable<JObject> OfType(string type) { lock (Posted) return Posted.Where(m => (string)m["type"] == type).ToList(); }
 
@@ -32,9 +34,9 @@ namespace Brironix.VisualStudio.Core.Tests
         public Task<ReloadOutcome> AfterExternalWriteAsync(string path) => Task.FromResult(ReloadOutcome.NotOpen);
         public Task<string> GetWorkspaceFolderAsync() => Task.FromResult(Workspace);
 
-        public Task CopyToClipboardAsync(string text) => Task.CompletedTask;
-        public Task OpenSettingsAsync() => Task.CompletedTask;
-        public Task OpenLinkAsync(string url) => Task.CompletedTask;
+        public Task CopyToClipboardAsync(string text) { Shell.Add("copy:" + text); return Task.CompletedTask; }
+        public Task OpenSettingsAsync() { Shell.Add("settings"); return Task.CompletedTask; }
+        public Task OpenLinkAsync(string url) { Shell.Add("link:" + url); return Task.CompletedTask; }
         public Task<bool> ConfirmAsync(string message) => Task.FromResult(true);
         public Task<JObject> GetThemeAsync() => Task.FromResult<JObject>(null);
     }

@@ -19,7 +19,7 @@ namespace Brironix.VisualStudio.Core.Tests
             ["preview"] = new JObject { ["base_sha256"] = "", ["is_new_file"] = true, ["original_text"] = "", ["new_text"] = "x" },
         };
 
-        private static async Task Settle(BridgeRouter router)
+        internal static async Task Settle(BridgeRouter router)
         {
             await Task.Delay(100);
             await router.Drain();
