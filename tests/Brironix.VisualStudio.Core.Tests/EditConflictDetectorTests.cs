@@ -44,13 +44,17 @@ namespace Brironix.VisualStudio.Core.Tests
         }
 
         [Fact]
-        public void TruncatedPreviewAgainstOpenBufferIsOnlyUnverifiable()
+        public void TruncatedPreviewIsOnlyUnverifiableOpenOrNot()
         {
             var preview = new DiffPreview { OriginalText = "a", Truncated = true };
             var v = EditConflictDetector.Evaluate(preview, "/f", new EditorBufferSnapshot { IsOpen = true, Text = "a" }, null);
             Assert.Equal(EditConflictKind.Unverifiable, v.Kind);
             Assert.False(v.BlocksApproval);
             Assert.False(v.CanAutoApprove);
+            // Sem editor aberto, o disco também não pode ser conferido com uma base parcial.
+            var closed = EditConflictDetector.Evaluate(preview, "/f", EditorBufferSnapshot.NotOpen(), Encoding.UTF8.GetBytes("a e mais"));
+            Assert.Equal(EditConflictKind.Unverifiable, closed.Kind);
+            Assert.False(closed.CanAutoApprove);
         }
     }
 }

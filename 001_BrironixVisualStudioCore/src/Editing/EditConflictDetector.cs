@@ -110,14 +110,21 @@ namespace Brironix.VisualStudio.Core.Editing
             }
 
             // Once the disk checks have passed, a file that is not open needs only the hash-less
-            // text check. If diskBytes is null on this path, the result is None.
+            // text check. If diskBytes is null on this path, an untruncated preview gives None.
             if (!buffer.IsOpen)
             {
                 // Disk is the same object the diff saw — nothing more to verify without an editor.
                 if (baseHash != null) return None(targetPath);
                 // Hash-less diff: a truncated preview carries only part of the original text, so
-                // it cannot be compared against the file on disk.
-                if (preview.Truncated) return None(targetPath);
+                // it cannot be compared against the file on disk and is shown for review.
+                if (preview.Truncated)
+                {
+                    return new EditConflictVerdict(
+                        EditConflictKind.Unverifiable,
+                        name + " é grande demais para o Brironix (versão sem hash) mandar a base inteira; " +
+                            "confira antes de aprovar.",
+                        targetPath);
+                }
                 // The disk bytes are decoded with the snapshot's encoding, which Decode replaces
                 // with BOM-less UTF-8 when it is null, and then compared ordinally with the
                 // preview's original text.
