@@ -227,15 +227,21 @@ namespace Brironix.VisualStudio.Core.Protocol
         public async Task StopAsync()
         {
             Generation? old;
+            bool reconnecting;
             lock (_gate)
             {
+                reconnecting = _state == ServeState.Reconnecting;
                 CancelReconnectLocked();
                 old = _current;
                 _current = null;
             }
             // After Dispose or a previous stop _current is already null, so this returns without
-            // raising a state change.
-            if (old == null) return;
+            // raising a state change; a delayed reconnect it cancelled still ends in Stopped.
+            if (old == null)
+            {
+                if (reconnecting) SetState(ServeState.Stopped, "parado");
+                return;
+            }
             RejectPending(old, new ServeDisconnectedException("o Brironix foi parado"));
             SetState(ServeState.Stopped, "parado", sessionsLost: true);
             await ShutdownAsync(old).ConfigureAwait(false);
