@@ -33,6 +33,11 @@ namespace Brironix.VisualStudio
         /// Dispose.
         /// </summary>
         private BrironixController? _controller;
+        /// <summary>
+        /// The creation still awaiting, shared by the callers that arrive meanwhile so that they all
+        /// get the same controller; cleared once it settles, so a failed creation is tried again.
+        /// </summary>
+        private JoinableTask<BrironixController>? _controllerCreation;
 
         internal BrironixController? Controller => _controller;
 
@@ -65,7 +70,11 @@ namespace Brironix.VisualStudio
         {
             await JoinableTaskFactory.SwitchToMainThreadAsync(cancellationToken);
             if (_controller is null)
-                _controller = await BrironixController.CreateAsync(this, cancellationToken);
+            {
+                _controllerCreation ??= JoinableTaskFactory.RunAsync(() => BrironixController.CreateAsync(this, cancellationToken));
+                try { _controller = await _controllerCreation; }
+                finally { _controllerCreation = null; }
+            }
             return _controller;
         }
 
