@@ -117,14 +117,7 @@ namespace Brironix.VisualStudio.Core.Editing
                 if (baseHash != null) return None(targetPath);
                 // Hash-less diff: a truncated preview carries only part of the original text, so
                 // it cannot be compared against the file on disk and is shown for review.
-                if (preview.Truncated)
-                {
-                    return new EditConflictVerdict(
-                        EditConflictKind.Unverifiable,
-                        name + " é grande demais para o Brironix (versão sem hash) mandar a base inteira; " +
-                            "confira antes de aprovar.",
-                        targetPath);
-                }
+                if (preview.Truncated) return TruncatedBase(name, targetPath);
                 // The disk bytes are decoded with the snapshot's encoding, which Decode replaces
                 // with BOM-less UTF-8 when it is null, and then compared ordinally with the
                 // preview's original text.
@@ -174,14 +167,7 @@ namespace Brironix.VisualStudio.Core.Editing
 
             // Hash-less diff: text equality only, and never "none" for a preview that carries a
             // truncated file read.
-            if (preview.Truncated)
-            {
-                return new EditConflictVerdict(
-                    EditConflictKind.Unverifiable,
-                    name + " é grande demais para o Brironix (versão sem hash) mandar a base inteira; " +
-                        "confira antes de aprovar.",
-                    targetPath);
-            }
+            if (preview.Truncated) return TruncatedBase(name, targetPath);
             // This is reached only for a hash-less, untruncated preview. Comparing the whole
             // buffer with OriginalText catches any editor-only change, down to a single character.
             if (!TextMatches(bufferText, preview.OriginalText))
@@ -200,6 +186,13 @@ namespace Brironix.VisualStudio.Core.Editing
             new EditConflictVerdict(
                 EditConflictKind.Divergent,
                 "O texto de " + name + " no editor não é o que o Brironix usou como base. Recarregue do disco ou peça para refazer a edição.",
+                path);
+
+        private static EditConflictVerdict TruncatedBase(string name, string? path) =>
+            new EditConflictVerdict(
+                EditConflictKind.Unverifiable,
+                name + " é grande demais para o Brironix (versão sem hash) mandar a base inteira; " +
+                    "confira antes de aprovar.",
                 path);
 
         // ── Pure text helpers ────────────────────────────────────────────────────────
