@@ -502,7 +502,7 @@ namespace Brironix.VisualStudio.Core.Bridge
             // session is used, which throws no_session if none is open.
             var sessionId = control.Request.SessionId.Length > 0 ? control.Request.SessionId : RequireSession();
             // True whenever the panel sent a string answer. Only the consent path below uses it.
-            var approved = msg["answer"] != null && msg["answer"].Type == Newtonsoft.Json.Linq.JTokenType.String;
+            var hasAnswer = msg["answer"] != null && msg["answer"].Type == Newtonsoft.Json.Linq.JTokenType.String;
             // Any decision other than "allow", including a missing one, is treated as deny.
             var decision = Json.Str(msg, "decision") == "allow" ? "allow" : "deny";
 
@@ -510,7 +510,7 @@ namespace Brironix.VisualStudio.Core.Bridge
             {
                 // A string answer is sent as it is. Without one, allow becomes "allow_once" and
                 // deny becomes an empty answer.
-                var answer = approved ? Json.Str(msg, "answer") : decision == "allow" ? "allow_once" : string.Empty;
+                var answer = hasAnswer ? Json.Str(msg, "answer") : decision == "allow" ? "allow_once" : string.Empty;
                 await RespondAsync(control, ControlResponse.ConsentAnswer(sessionId, control.Request.RequestId, answer), false, "answered", answer).ConfigureAwait(false);
                 return;
             }

@@ -554,9 +554,9 @@ namespace Brironix.VisualStudio.Core.Protocol
                 {
                     if (!Json.Bool(message, "ok"))
                     {
-                        var legacyError = Json.Obj(message, "error");
-                        if (legacyError != null)
-                            _log.Warn("[serve] erro sem pedido correspondente: " + Json.StrOr(legacyError, "code", "?"));
+                        var unmatchedError = Json.Obj(message, "error");
+                        if (unmatchedError != null)
+                            _log.Warn("[serve] erro sem pedido correspondente: " + Json.StrOr(unmatchedError, "code", "?"));
                     }
                     return;
                 }
