@@ -37,9 +37,9 @@ namespace Brironix.VisualStudio.Core.Context
             ("dotenv", new Regex(@"^\.env(\..+)?$", RegexOptions.IgnoreCase)),
             ("private_key", new Regex(@"\.(pem|key|pfx|p12|p8|keystore|jks|snk|pgc)$", RegexOptions.IgnoreCase)),
             ("ssh_key", new Regex(@"^id_(rsa|dsa|ecdsa|ed25519)(\..*)?$", RegexOptions.IgnoreCase)),
-            ("kubeconfig", new Regex(@"^(?:\.?kubeconfig|.*\.kubeconfig)(?:\.(?:json|ya?ml|toml|ini|txt|xml|conf|cfg|properties))?$", RegexOptions.IgnoreCase)),
+            ("kubeconfig", new Regex(@"^(?:\.?kubeconfig|.*\.kubeconfig)(?:\.(?:" + DataExt + @"))?$", RegexOptions.IgnoreCase)),
             ("credentials", new Regex(@"^(\.npmrc|\.netrc|\.pgpass|\.git-credentials)$", RegexOptions.IgnoreCase)),
-            ("credentials", new Regex(@"^credentials(?:\.(?:json|ya?ml|toml|ini|txt|xml|conf|cfg|properties))?$", RegexOptions.IgnoreCase)),
+            ("credentials", new Regex(@"^credentials(?:\.(?:" + DataExt + @"))?$", RegexOptions.IgnoreCase)),
             ("secrets", new Regex(@"^secrets?(?:\.(?:" + DataExt + @"))?$", RegexOptions.IgnoreCase)),
             ("htpasswd", new Regex(@"^\.htpasswd$", RegexOptions.IgnoreCase)),
             ("dotnet_secrets", new Regex(@"^secrets\.json$|\.pubxml\.user$|^appsettings\.(.+\.)?secrets\.json$", RegexOptions.IgnoreCase))
