@@ -502,7 +502,7 @@ namespace Brironix.VisualStudio.Core.Bridge
             // session is used, which throws no_session if none is open.
             var sessionId = control.Request.SessionId.Length > 0 ? control.Request.SessionId : RequireSession();
             // True whenever the panel sent a string answer. Only the consent path below uses it.
-            var hasAnswer = msg["answer"] != null && msg["answer"].Type == Newtonsoft.Json.Linq.JTokenType.String;
+            var hasAnswer = msg["answer"] != null && msg["answer"].Type == JTokenType.String;
             // Any decision other than "allow", including a missing one, is treated as deny.
             var decision = Json.Str(msg, "decision") == "allow" ? "allow" : "deny";
 
@@ -713,7 +713,7 @@ namespace Brironix.VisualStudio.Core.Bridge
                 // Opções sem estrutura: ids e rótulos soltos da mensagem crua.
                 var raw = Json.Arr(request.Raw, "options");
                 if (raw != null)
-                    foreach (var item in raw.Where(t => t.Type == Newtonsoft.Json.Linq.JTokenType.String))
+                    foreach (var item in raw.Where(t => t.Type == JTokenType.String))
                         options.Add(new JObject { ["id"] = (string)item, ["label"] = (string)item });
             }
 

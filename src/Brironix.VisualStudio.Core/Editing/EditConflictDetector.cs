@@ -91,7 +91,7 @@ namespace Brironix.VisualStudio.Core.Editing
             {
                 if (diskBytes != null)
                 {
-                    var diskHash = Util.Hashing.Sha256Hex(diskBytes);
+                    var diskHash = Hashing.Sha256Hex(diskBytes);
                     if (!string.Equals(diskHash, baseHash, StringComparison.OrdinalIgnoreCase))
                     {
                         return new EditConflictVerdict(

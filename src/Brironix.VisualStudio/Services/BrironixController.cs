@@ -112,7 +112,7 @@ namespace Brironix.VisualStudio.Services
                 return;
             // FileAndForget lets the event handler return at once. Failures are reported under the
             // given fault event name instead of being thrown to the caller.
-            Microsoft.VisualStudio.Shell.VsTaskLibraryHelper.FileAndForget(_jtf.RunAsync(async () =>
+            VsTaskLibraryHelper.FileAndForget(_jtf.RunAsync(async () =>
             {
                 var workspace = await _editor.GetWorkspaceFolderAsync();
                 // The comparison ignores case, so C:\Repo and c:\repo count as the same folder and

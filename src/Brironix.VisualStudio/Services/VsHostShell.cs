@@ -7,6 +7,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Threading.Tasks;
 using Brironix.VisualStudio.Core.Bridge;
+using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.PlatformUI;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
@@ -44,7 +45,7 @@ namespace Brironix.VisualStudio.Services
             await _package.JoinableTaskFactory.SwitchToMainThreadAsync();
             var answer = VsShellUtilities.ShowMessageBox(_package, message, "Brironix",
                 OLEMSGICON.OLEMSGICON_QUERY, OLEMSGBUTTON.OLEMSGBUTTON_YESNO, OLEMSGDEFBUTTON.OLEMSGDEFBUTTON_SECOND);
-            return answer == 6; // IDYES
+            return answer == (int)VSConstants.MessageBoxResult.IDYES;
         }
 
         public async Task<JObject> GetThemeAsync()
